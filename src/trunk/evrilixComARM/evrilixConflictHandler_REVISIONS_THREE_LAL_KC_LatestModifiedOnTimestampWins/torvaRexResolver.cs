@@ -104,7 +104,7 @@ namespace torvaRex
                 _publisherDatabase = publisherDB;
                 _subscriberDatabase = subscriberDB;
                 
-                _logFilePath = this.AssemblyDirectory + "\\evrilix_" + articleName.ToString() + "." + subscriberDB + ".log";
+                _logFilePath = Path.Combine(this.AssemblyDirectory, "evrilix_" + articleName.ToString() + "." + subscriberDB + ".log");
 
                 this.LoadConfiguration();
 
@@ -125,7 +125,7 @@ namespace torvaRex
 
                 if (_useTimeLogFile)
                 {
-                    string timefilepath = this.AssemblyDirectory + "\\evrilix_" + articleName.ToString() + ".TimeLog." + subscriberDB + ".log";
+                    string timefilepath = Path.Combine(this.AssemblyDirectory, "evrilix_" + articleName.ToString() + ".TimeLog." + subscriberDB + ".log");
                     _timeLogFile = new evrilix_LogFile(timefilepath);
                     _conflictHandlerStartedDateTime = DateTime.Now;
                 }
@@ -145,7 +145,7 @@ namespace torvaRex
 
         private void LoadConfiguration()
         {
-            string configPath = AssemblyDirectory + "\\" + Assembly.GetExecutingAssembly().GetName().Name + "."+ _subscriberDatabase +".config";
+            string configPath = Path.Combine(AssemblyDirectory, Assembly.GetExecutingAssembly().GetName().Name + "."+ _subscriberDatabase +".config");
             try
             {
                 XmlDocument xml = new XmlDocument();
@@ -155,6 +155,9 @@ namespace torvaRex
                 XmlNode loglevel = xml.DocumentElement.SelectSingleNode("LogToFile");
                 if (loglevel != null)
                     _useLogFile = bool.Parse(loglevel.InnerText);
+                XmlNode timeLogLevel = xml.DocumentElement.SelectSingleNode("TimeLogToFile");
+                if (timeLogLevel != null)
+                    _useTimeLogFile = bool.Parse(timeLogLevel.InnerText);
 
                 string sQL = "/ApplicationSettings/TableConfigurations/Table[@name=\"" + this._tableName + "\"]";
                 XmlNode tableConfigurationTable = xml.DocumentElement.SelectSingleNode(sQL);
