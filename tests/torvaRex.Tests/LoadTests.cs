@@ -15,6 +15,11 @@ namespace torvaRex.Tests
                 "<ApplicationSettings>" + settings + "<TableConfigurations>" + table + "</TableConfigurations></ApplicationSettings>");
         }
 
+        internal static string CustomerTable(string extra = "")
+        {
+            return "<Table name=\"Customer\"><ModifiedOnField>ModifiedOn</ModifiedOnField><ModifiedByField>ModifiedBy</ModifiedByField>" + extra + "</Table>";
+        }
+
         internal static string FreshLog(string name)
         {
             string path = Path.Combine(Folder, name);
@@ -25,8 +30,7 @@ namespace torvaRex.Tests
         [Fact]
         public void InitializeLogsItsStartWithAConfigAndThrowsWithout()
         {
-            WriteConfig("LoadDB", "<LogToFile>true</LogToFile>",
-                "<Table name=\"Customer\"><ModifiedOnField>ModifiedOn</ModifiedOnField><ModifiedByField>ModifiedBy</ModifiedByField></Table>");
+            WriteConfig("LoadDB", "<LogToFile>true</LogToFile>", CustomerTable());
             string log = FreshLog("evrilix_Customer.LoadDB.log"), missingLog = FreshLog("evrilix_Customer.MissingDB.log");
             var resolver = new torvaRexResolver();
             resolver.Initialize("pub", "sub", "dist", "PubDB", "LoadDB", "Customer");
