@@ -39,8 +39,8 @@ namespace torvaRex.Tests
         {
             var table = new DataTable("Customer");
             foreach (string column in new[] { "rowguid", "City", "Phone", "ModifiedOn", "ModifiedBy" })
-                table.Columns.Add(column);
-            table.Rows.Add(RowGuid, city, phone, modifiedOn, modifiedBy);
+                table.Columns.Add(column, column == "ModifiedOn" ? typeof(DateTime) : typeof(string));
+            table.Rows.Add(RowGuid, city, phone, modifiedOn == "" ? (object)DBNull.Value : DateTime.Parse(modifiedOn), modifiedBy);
             var row = new DataSet();
             row.Tables.Add(table);
             return row;
@@ -70,7 +70,7 @@ namespace torvaRex.Tests
             string timeLog = LoadTests.FreshLog("evrilix_Customer.TimeLog.MergeDB.log");
             DataRow merged;
             Assert.Equal(ActionOnUpdateConflict.useCustomData, Resolve("MergeDB", "Phone,ModifiedOn,ModifiedBy", "City,ModifiedOn,ModifiedBy", "2026-12-02 09:30", out merged));
-            Assert.Equal(new object[] { RowGuid, "Bergen", "555-0199", "2026-12-02 09:30", "sub" }, merged.ItemArray);
+            Assert.Equal(new object[] { RowGuid, "Bergen", "555-0199", DateTime.Parse("2026-12-02 09:30"), "sub" }, merged.ItemArray);
 
             string timings = File.ReadAllText(timeLog);
             Assert.Contains("Publisher Fill(...)", timings);
@@ -79,13 +79,16 @@ namespace torvaRex.Tests
         }
 
         [Fact]
-        public void AnEmptyModifiedOnLosesToTheOtherSide()
+        public void AnEmptyModifiedOnLosesAndAFractionOfASecondLaterWins()
         {
             LoadTests.WriteConfig("EmptyDB", "", LoadTests.CustomerTable());
             DataRow merged;
             Assert.Equal(ActionOnUpdateConflict.useCustomData, Resolve("EmptyDB", "ModifiedOn,ModifiedBy", "ModifiedOn,ModifiedBy", "", out merged));
-            Assert.Equal("2026-12-01 10:00", merged["ModifiedOn"]);
+            Assert.Equal(DateTime.Parse("2026-12-01 10:00"), merged["ModifiedOn"]);
             Assert.Equal("pub", merged["ModifiedBy"]);
+
+            Resolve("EmptyDB", "ModifiedOn,ModifiedBy", "ModifiedOn,ModifiedBy", "2026-12-01 10:00:00.5", out merged);
+            Assert.Equal("sub", merged["ModifiedBy"]);
         }
 
         [Fact]

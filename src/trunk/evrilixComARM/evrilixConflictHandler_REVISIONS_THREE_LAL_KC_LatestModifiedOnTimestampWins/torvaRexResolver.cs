@@ -305,8 +305,8 @@ public void Populate_ConflictRow_VersionInfo(ref DataSet publisherDataSet, ref D
                     #endregion replicainfo
                     
                     int ModifiedOnWinner;
-                    string publisherModifiedOn = publisherDataSet.Tables[0].Rows[0][_compareModifiedOnFieldName].ToString();
-                    string subscriberModifiedOn = subscriberDataSet.Tables[0].Rows[0][_compareModifiedOnFieldName].ToString();
+                    string publisherModifiedOn = String.Format("{0:o}", publisherDataSet.Tables[0].Rows[0][_compareModifiedOnFieldName]);
+                    string subscriberModifiedOn = String.Format("{0:o}", subscriberDataSet.Tables[0].Rows[0][_compareModifiedOnFieldName]);
 
                     DateTime datetimepub;
                     if (string.IsNullOrEmpty(publisherModifiedOn)) datetimepub = DateTime.MinValue;
