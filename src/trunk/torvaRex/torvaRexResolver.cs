@@ -159,8 +159,8 @@ namespace torvaRex
                 if (timeLogLevel != null)
                     _useTimeLogFile = bool.Parse(timeLogLevel.InnerText);
 
-                string sQL = "/ApplicationSettings/TableConfigurations/Table[@name=\"" + this._tableName + "\"]";
-                XmlNode tableConfigurationTable = xml.DocumentElement.SelectSingleNode(sQL);
+                string tableXPath = "/ApplicationSettings/TableConfigurations/Table[@name=\"" + this._tableName + "\"]";
+                XmlNode tableConfigurationTable = xml.DocumentElement.SelectSingleNode(tableXPath);
                 if (tableConfigurationTable != null)
                 {
                     XmlNode modifiedOnNode = tableConfigurationTable.SelectSingleNode("ModifiedOnField");
